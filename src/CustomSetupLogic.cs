@@ -141,7 +141,9 @@ namespace CustomSetupLogic
 		
 		private bool isFxCopInstalled()
 		{
-            return true;
+			// FxCop's setup registers its project files with the command line of FxCop.exe.
+			RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"FxCopProject\shell\Open\command");
+			return key != null;
 		}
 		#endregion
 
