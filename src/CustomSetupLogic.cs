@@ -100,6 +100,12 @@ namespace CustomSetupLogic
 		}
 		private void setACLOnConfigFile(string installationDir)
 		{
+			// Give the Users group modify rights on the add-in assembly's .config file
+			string sConfigFile = Path.Combine(installationDir, Context.Parameters["addinAssemblyFilename"] + ".config");
+			FileSecurity security = File.GetAccessControl(sConfigFile);
+			security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+				FileSystemRights.Modify, AccessControlType.Allow));
+			File.SetAccessControl(sConfigFile, security);
 		}
 
 		public override void Uninstall(IDictionary savedState)
