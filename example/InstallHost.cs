@@ -26,27 +26,27 @@ namespace InstallHost
 			try
 			{
 				if(bUninstall)
-				{
 					installer.Uninstall(savedState);
-					return 0;
-				}
-				try
+				else
 				{
-					installer.Install(savedState);
+					try
+					{
+						installer.Install(savedState);
+					}
+					catch(Exception)
+					{
+						installer.Rollback(savedState);
+						throw;
+					}
+					installer.Commit(savedState);
 				}
-				catch(Exception)
-				{
-					installer.Rollback(savedState);
-					throw;
-				}
-				installer.Commit(savedState);
-				return 0;
 			}
 			catch(Exception e)
 			{
 				Console.WriteLine(e.Message);
 				return 1;
 			}
+			return 0;
 		}
 	}
 }
