@@ -86,8 +86,10 @@ namespace CustomSetupLogic
 				// Save the changes overwriting the original file
 				doc.Save(addinFile);
 			}
-			catch(Exception)
+			catch(Exception e)
 			{
+				throw new Exception(
+					string.Format(".Addin file at {0} could not be updated. Aborting.", addinFile), e);
 			}
 
 			// This is the same folder used above to build addinSource.

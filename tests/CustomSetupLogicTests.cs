@@ -50,11 +50,23 @@ namespace CustomSetupLogic.Tests
 		}
 
 		[Fact]
-		public void CommitWithoutAddinFileAborts()
+		public void CommitAbortsWithoutReadableAddinFile()
 		{
 			File.Delete(addinFile());
 			Exception e = Assert.Throws<Exception>(() => createInstaller().Commit(new Hashtable()));
 			Assert.StartsWith(".Addin file was not found at ", e.Message);
+
+			Directory.CreateDirectory(Path.GetDirectoryName(addinFile()));
+			File.WriteAllText(addinFile(), "<Extensibility>");
+			try
+			{
+				e = Assert.Throws<Exception>(() => createInstaller().Commit(new Hashtable()));
+				Assert.IsType<XmlException>(e.InnerException);
+			}
+			finally
+			{
+				File.Delete(addinFile());
+			}
 		}
 
 		[Fact]
