@@ -138,7 +138,7 @@ namespace CustomSetupLogic
 				//C:\Program Files\Microsoft Visual Studio 8\PrivateAssemblies
 
 				string teamClient = sDirName + @"PrivateAssemblies\Microsoft.TeamFoundation.Client.dll";
-				string teamWorkItem = sDirName + @"PrivateAssemblies\Microsoft.TeamFoundation.Microsoft.TeamFoundation.WorkItemTracking.Client.dll";
+				string teamWorkItem = sDirName + @"PrivateAssemblies\Microsoft.TeamFoundation.WorkItemTracking.Client.dll";
 
 				if(File.Exists(teamClient) && File.Exists(teamWorkItem))
 					return true;
