@@ -125,9 +125,8 @@ namespace CustomSetupLogic
 		/// </summary>
 		private bool isVSTeamEditionInstalled()
 		{
-			RegistryKey key = Registry.LocalMachine;
 			// OpenSubKey returns null when the key is absent, which leads to false.
-			key = key.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\8.0");
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\8.0");
 
 			if(key != null)
 			{
@@ -150,8 +149,7 @@ namespace CustomSetupLogic
 		private bool isFxCopInstalled()
 		{
 			// FxCop's setup registers its project files with the command line of FxCop.exe.
-			RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"FxCopProject\shell\Open\command");
-			return key != null;
+			return Registry.ClassesRoot.OpenSubKey(@"FxCopProject\shell\Open\command") != null;
 		}
 		#endregion
 
